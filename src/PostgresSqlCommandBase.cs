@@ -730,17 +730,14 @@ if (limit.MaxRows > 0) {
                     if (type.HasInterface(typeof(iMetaDataField))) {
                         return Quote(((iMetaDataField)value));
                     } else {
-                        // The extra CultureInfo argument is not a format placeholder. The bound
-                        // value is the text with an "s" prefix inside quotes, not the object
-                        // itself.
-                        return AddParameter(command, String.Format("'s{0}'", value, CultureInfo.InvariantCulture));
+                        // Any other object is bound as it is.
+                        return AddParameter(command, value);
                     }
                 case TypeCode.Empty:
                 case TypeCode.Char:
                 case TypeCode.String:
-                    // The quotes become part of the bound string value, because parameters are not
-                    // spliced in as SQL.
-                    return AddParameter(command, String.Format("'{0}'", value, CultureInfo.InvariantCulture).Escape());
+                    // Parameters are not spliced in as SQL, so text is bound as it is, unquoted.
+                    return AddParameter(command, value);
                 default:
                     return AddParameter(command, value);
             }
