@@ -223,11 +223,12 @@ namespace QuaraNo.Orm.Npgsql
                                 connection.Open();
                             // fix "PostgreSQL 9.5.7 on x86_64-pc-linux-gnu, compiled by gcc (Debian 4.9.2-10) 4.9.2, 64-bit"
                             var ServerVersion = connection.ServerVersion;
-                            // Version cannot parse text with a hyphen, so everything from the
-                            // first hyphen on is dropped. For example "15.4-1" becomes "15.4".
-                            if (ServerVersion.Contains("-"))
+                            // Version cannot parse text with a hyphen or a space, so everything from
+                            // the first of them on is dropped. For example "15.4-1" becomes "15.4",
+                            // and "15.20 (Debian 15.20-0+deb12u1)" becomes "15.20".
+                            if (ServerVersion.IndexOfAny(new[] { '-', ' ' }) > 0)
                             {
-                                ServerVersion = ServerVersion.Substring(0, ServerVersion.IndexOf('-'));
+                                ServerVersion = ServerVersion.Substring(0, ServerVersion.IndexOfAny(new[] { '-', ' ' }));
                             }
                             // Throws if the remaining text still isn't a version string in the
                             // form Version accepts.
@@ -316,6 +317,9 @@ namespace QuaraNo.Orm.Npgsql
                         connection.Open();
                     sqlCommand.ExecuteNonQuery();
                 }
+                // Npgsql loaded the database's types when the connection opened; a new vector type
+                // is only known after a reload.
+                ((global::Npgsql.NpgsqlConnection)connection).ReloadTypes();
                 return true;
             }
             catch (Exception ex)
@@ -1366,6 +1370,7 @@ namespace QuaraNo.Orm.Npgsql
                 case "int8":
                 case "serial8": return typeof(long);
                 case "int2":
+                case "smallint":
                 case "int4":
                 case "serial2":
                 case "serial4":
@@ -1467,7 +1472,7 @@ namespace QuaraNo.Orm.Npgsql
                             metaDataField.Length = intLength;
                         else if (ulong.TryParse(dictionary[fPrecision].ToString(), out intLength))
                             metaDataField.Length = intLength;
-                        metaDataField.NotNull = ConvertValue.To<bool>(dictionary[fIsNullable]);
+                        metaDataField.NotNull = ConvertValue.To<SchemaBoolean?>(dictionary[fIsNullable]) != SchemaBoolean.YES;
                         var fieldType = GetFieldType(dictionary[fDataType].ToString());
                         if (fieldType != null)
                             metaDataField.FieldType = fieldType;
@@ -1763,7 +1768,7 @@ namespace QuaraNo.Orm.Npgsql
 
         /// <summary>
         /// Builds the column type and constraints. With UseIndexes false, as when altering a
-        /// column, no PRIMARY KEY clause is added.
+        /// column, no PRIMARY KEY, NULL or NOT NULL clause is added.
         /// </summary>
         protected virtual string GetSqlFieldTypeDefinition(iMetaDataField field, bool UseIndexes)
         {
@@ -1846,6 +1851,8 @@ namespace QuaraNo.Orm.Npgsql
                 sqlField.Append(" PRIMARY KEY GENERATED ALWAYS AS IDENTITY ");
             else if (UseIndexes && field.PrimaryKey)
                 sqlField.Append(" PRIMARY KEY ");
+            // ALTER COLUMN ... TYPE takes no NULL or NOT NULL; MetaDataAlterField changes that apart.
+            else if (!UseIndexes) { }
             else if (field.NotNull || field.PrimaryKey)
                 sqlField.Append(" NOT NULL");
             else
