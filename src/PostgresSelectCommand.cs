@@ -146,8 +146,6 @@ namespace QuaraNo.Orm.Npgsql
                 {
                     sql.Append(", ");
                 }
-                // Coalesce columns are not added to the returned alias map, so readers cannot look
-                // them up by alias.
                 if (imdr is MetaDataCoalesceField)
                 {
                     MetaDataCoalesceField field = imdr as MetaDataCoalesceField;
@@ -165,6 +163,7 @@ namespace QuaraNo.Orm.Npgsql
                     sql.Append(")");
                     sql.Append(" AS ")
                         .Append(Quote(field.Name));
+                    list.Add(field.Name, imdr);
                 }
                 else if (imdr is MetaDataExpression)
                 {
@@ -242,7 +241,7 @@ namespace QuaraNo.Orm.Npgsql
                     switch (field.Aggregation)
                     {
                         case FieldAggregation.Concatenate:
-                            sql.AppendFormat("GROUP_CONCAT(distinct {0} separator '{1}')", Quote(imdr, true), GroupConcatSeparator)
+                            sql.AppendFormat("string_agg(distinct {0}::text, '{1}')", Quote(imdr, true), GroupConcatSeparator)
                                 .Append(" as ")
                                 .Append(alias);
                             list.Add(alias, imdr);
@@ -266,7 +265,7 @@ namespace QuaraNo.Orm.Npgsql
                             list.Add(alias, imdr);
                             break;
                         case FieldAggregation.DatePortion:
-                            sql.AppendFormat("YEAR({0})", Quote(imdr, true))
+                            sql.AppendFormat("EXTRACT(YEAR FROM {0})", Quote(imdr, true))
                                 .Append(" as ")
                                 .Append(alias);
                             list.Add(alias, imdr);

@@ -115,9 +115,7 @@ namespace QuaraNo.Orm.Npgsql {
                         if (tableToJoin is MetaDataAliasTable matd) {
                             joinResult.Append(Quote(matd.AliasedTable)).Append(" ").Append(matd.Name).Append(" "); ;
                         } else {
-                            // This branch appends Column1's table even when the chosen tableToJoin
-                            // is Column2's table.
-                            joinResult.Append(Quote(join.Column1.Parent)).Append(" ");
+                            joinResult.Append(Quote(tableToJoin)).Append(" ");
                         }
                         joinResult.Append("ON ").Append(Quote(join.Column2, true)).Append(PostgresProvider.JoinConditionToString(join.JoinCondition)).Append(Quote(join.Column1, true)).Append(" ");
 
@@ -141,7 +139,7 @@ namespace QuaraNo.Orm.Npgsql {
                     builder.AppendFormat("SUM({0})", aggregation.StrongName);
                     break;
                 case FieldAggregation.Year:
-                    builder.AppendFormat("YEAR({0})", aggregation.StrongName);
+                    builder.AppendFormat("EXTRACT(YEAR FROM {0})", aggregation.StrongName);
                     break;
                 case FieldAggregation.Distinct:
                     builder.AppendFormat("DISTINCT({0})", aggregation.StrongName);
@@ -354,7 +352,7 @@ namespace QuaraNo.Orm.Npgsql {
                                     sb.AppendFormat("SUM({0})", mdfa.StrongName);
                                     break;
                                 case FieldAggregation.Year:
-                                    sb.AppendFormat("YEAR({0})", mdfa.StrongName);
+                                    sb.AppendFormat("EXTRACT(YEAR FROM {0})", mdfa.StrongName);
                                     break;
                                 case FieldAggregation.Distinct:
                                     sb.AppendFormat("DISTINCT({0})", mdfa.StrongName);
@@ -449,8 +447,8 @@ if (limit.MaxRows > 0) {
                 case ConditionType.NotEmptyNull:
                 case ConditionType.NotNull: qs = " IS NOT NULL "; break;
 
-                case ConditionType.Match: qs = " REGEXP "; break;
-                case ConditionType.NotMatch: qs = " NOT REGEXP "; break;
+                case ConditionType.Match: qs = " ~* "; break;
+                case ConditionType.NotMatch: qs = " !~* "; break;
                 default: throw new QuaraNo.Orm.Exceptions.UnknownConditionTypeException();
             }
             return qs;
@@ -566,7 +564,7 @@ if (limit.MaxRows > 0) {
                 sb.Append(Quote(imdf, true)).Append(ConditionTypeToString(qi.ConditionType)).Append("(").Append(((ConditionValueExpression)qi.Value).ValueExpression).Append(")");
             } else {
                 if ((qi.ConditionType == ConditionType.NotEmptyNull) || (qi.ConditionType == ConditionType.EmptyNull)) {
-                    sb.Append("(").Append(Quote(imdf, true)).Append(" = 1 || NULL)").Append(ConditionTypeToString(qi.ConditionType));
+                    sb.Append("(").Append(Quote(imdf, true)).Append(" = 1 OR NULL)").Append(ConditionTypeToString(qi.ConditionType));
                 } else {
                     if (qi is Condition && (fieldformat = ((Condition)qi).FieldFormat) != null) {
                         // FieldFormat gets "table.field" as {0}, so a format such as "LOWER({0})"
@@ -694,7 +692,7 @@ if (limit.MaxRows > 0) {
         public virtual string IfNull(global::Npgsql.NpgsqlCommand command, params object[] values) {
             if (values.IsEmpty()) throw new Exception("IFNULL requires parameters");
 
-            return "IFNULL(" + CommaSeperatedValues(command, values).ToString() + ")";
+            return "COALESCE(" + CommaSeperatedValues(command, values).ToString() + ")";
 
         }
 

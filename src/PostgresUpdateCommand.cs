@@ -77,7 +77,7 @@ public class PostgresUpdateCommand : PostgresSqlCommandBase
         if (fv.Value is SqlExpression)
         {
             filler = RenderSqlExpression(command, fv.Value as SqlExpression);
-            sql.Append(Quote(imdf, true)).Append("=").Append(filler);
+            sql.Append(Quote(imdf, strongFieldNames)).Append("=").Append(filler);
             return;
         }
         
