@@ -273,10 +273,11 @@ namespace QuaraNo.Orm.Npgsql
                         case FieldAggregation.Sum:
 
                             // the MetaDataFieldWithAggregation type is used to support, also, conditional 
-                            // aggregates.  Detect that situation and handle as a special case.
+                            // aggregates.  Detect that situation and handle as a special case: the
+                            // condition counts as 1 where it holds and 0 where it does not.
                             if (field.Condition != null)
                             {
-                                sql.AppendFormat("SUM({0})", ParseCondition(command, field.Condition))
+                                sql.AppendFormat("SUM(({0})::int)", ParseCondition(command, field.Condition))
                                 .Append(" as ")
                                 .Append(alias);
                                 list.Add(alias, imdr);
