@@ -92,7 +92,7 @@ namespace QuaraNo.Orm
         }
 
         public string Name { get; }
-        public virtual string StrongName => Parent == null ? Name : Parent.Name + "." + Name;
+        public string StrongName => Parent == null ? Name : Parent.Name + "." + Name;
         public iMetaDataTable Parent { get; set; }
         public Type FieldType { get; set; }
         public bool PrimaryKey { get; set; }
