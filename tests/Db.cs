@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using QuaraNo.Orm.Entities;
 using QuaraNo.Orm.MetaData;
 
@@ -59,4 +60,14 @@ class Record : iEntity
     public iMetaDataTable MetaDataTable => Table;
     public FieldValueCollection Values { get; }
     public void ResetDirty() => Values.ResetDirty();
+}
+
+/// <summary>A logger that keeps each message.</summary>
+class ListLogger : ILogger
+{
+    public List<string> Messages { get; } = new();
+    public IDisposable BeginScope<TState>(TState state) where TState : notnull => null;
+    public bool IsEnabled(LogLevel logLevel) => true;
+    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+        => Messages.Add(formatter(state, exception));
 }

@@ -1,4 +1,3 @@
-using Microsoft.Extensions.Logging;
 using Pgvector;
 using QuaraNo.Orm.MetaData;
 using QuaraNo.Orm.Npgsql.Extensions;
@@ -48,14 +47,4 @@ public class VectorTests
         Assert.Equal(original.Embedding.ToArray(), clone.Embedding.ToArray());
         Assert.False(original.Embedding.Memory.Equals(clone.Embedding.Memory));
     }
-}
-
-/// <summary>A logger that keeps each message.</summary>
-class ListLogger : ILogger
-{
-    public List<string> Messages { get; } = new();
-    public IDisposable BeginScope<TState>(TState state) where TState : notnull => null;
-    public bool IsEnabled(LogLevel logLevel) => true;
-    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
-        => Messages.Add(formatter(state, exception));
 }
