@@ -28,14 +28,10 @@ namespace QuaraNo
                 return value;
             try
             {
-                if (target == typeof(string))
-                    return System.Convert.ToString(value, CultureInfo.InvariantCulture);
                 if (target.IsEnum)
                     return value is string name
                         ? (Enum.TryParse(target, name, true, out var parsed) ? parsed : fallback)
                         : Enum.ToObject(target, value);
-                if (target == typeof(Guid))
-                    return Guid.Parse(value.ToString());
                 return System.Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
             }
             catch (FormatException) when (value is string)
