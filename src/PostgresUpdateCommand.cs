@@ -31,13 +31,7 @@ public class PostgresUpdateCommand : PostgresSqlCommandBase
         var skipPk = !_provider.Features.PrimaryKeyUpdateAllowed;
         int count = 0;
 
-        builder.Append("UPDATE ").Append(Quote(Query.Table));
-        if (Query.Joins != null && Query.Joins.Count > 0)
-        {
-            builder.Append(" ").Append(ParseJoin(command, this.Query.Table, this.Query.Joins));
-        }
-
-        builder.Append(" SET ");
+        builder.Append("UPDATE ").Append(Quote(Query.Table)).Append(" SET ");
         // If no value is dirty, SET is followed by nothing and the statement text is incomplete.
         foreach (FieldValue fv in Values)
         {
@@ -49,12 +43,18 @@ public class PostgresUpdateCommand : PostgresSqlCommandBase
             AddField(command, imdf, fv, builder);
         }
 
+        // PostgreSQL's UPDATE takes no join, ORDER BY or LIMIT: with any of them the rows are chosen
+        // by a subquery on ctid.
+        var join = ParseJoin(command, this.Query.Table, this.Query.Joins);
         sql = ParseConditions(command, this.Query.Conditions);
+        var order = ParseOrderBy(command, this.Query.OrderBy);
+        var limit = ParseLimit(command, this.Query.Limit);
+        var subquery = join.Length + order.Length + limit.Length > 0;
+        if (subquery) { builder.Append(" WHERE ").Append(Quote(Query.Table)).Append(".ctid IN (SELECT ").Append(Quote(Query.Table)).Append(".ctid FROM ").Append(Quote(Query.Table)).Append(" ").Append(join); }
         if (!string.IsNullOrEmpty(sql)) { builder.Append(" WHERE ").Append(sql); }
-        sql = ParseOrderBy(command, this.Query.OrderBy);
-        if (!string.IsNullOrEmpty(sql)) { builder.Append(" ORDER BY ").Append(sql); }
-        sql = ParseLimit(command, this.Query.Limit);
-        if (!string.IsNullOrEmpty(sql)) { builder.Append(" LIMIT ").Append(sql); }
+        if (!string.IsNullOrEmpty(order)) { builder.Append(" ORDER BY ").Append(order); }
+        if (!string.IsNullOrEmpty(limit)) { builder.Append(" LIMIT ").Append(limit); }
+        if (subquery) { builder.Append(")"); }
         command.CommandText = builder.ToString();
         return command;
     }

@@ -91,6 +91,40 @@ public class RecordTests
     }
 
     [Fact]
+    public void UpdateWithAJoinOrAnOrderAndLimitChangesOnlyTheChosenRows()
+    {
+        var table = Db.People(provider, "rec_upjoin");
+        Db.Insert(provider, table, ("a", 0), ("b", 1), ("c", 2));
+        var tags = new MetaDataTable(null, "rec_uptag").Add("tid", typeof(int)).Add("tag", typeof(string));
+        ((MetaDataField)tags["tag"]).Length = 5;
+        using var connection = provider.Connection;
+        Assert.True(provider.CreateTableFromMetaData(connection, tags, true).OK);
+        var tag = new FieldValueCollection(tags);
+        tag[tags["tid"]].Value = 2;
+        tag[tags["tag"]].Value = "a";
+        Assert.True(provider.Save(connection, QueryCommandTimeout.Default, tags, tag).OK);
+        FieldValueCollection Set(int n)
+        {
+            var values = new FieldValueCollection(table);
+            values[table["amount"]].Value = n;
+            return values;
+        }
+
+        var joined = new Query { Table = table, Joins = { new Join { Column1 = table["id"], Column2 = tags["tid"] } },
+            Conditions = new ConditionCollection(new Condition(tags["tag"], ConditionType.Equal, "a")) };
+        var byJoin = provider.Update(connection, QueryCommandTimeout.Default, joined, Set(100));
+        var last = new Query { Table = table, Limit = new Limit { MaxRows = 1 },
+            OrderBy = { new OrderByCollection.StoreOrderBy { field = table["id"], direction = OrderByDirection.Descending } } };
+        var byOrder = provider.Update(connection, QueryCommandTimeout.Default, last, Set(200));
+
+        Assert.True(byJoin.OK, byJoin.Error);
+        Assert.Equal(1, byJoin.AffectedRows);
+        Assert.True(byOrder.OK, byOrder.Error);
+        Assert.Equal(1, byOrder.AffectedRows);
+        Assert.Equal(new object[] { 0, 100, 200 }, All(table).Select(r => r[table["amount"]]));
+    }
+
+    [Fact]
     public void DeleteRemovesMatchingRowsAndRefusesWithoutConditions()
     {
         var table = Db.People(provider, "rec_delete");
