@@ -68,7 +68,7 @@ namespace QuaraNo.Orm.Npgsql
         /// <summary>
         /// EnvironmentSetting key for database port
         /// </summary>
-        public const string EnvironmentSettingPort = "POSTGRES_POST";
+        public const string EnvironmentSettingPort = "POSTGRES_PORT";
         /// <summary>
         /// EnvironmentSetting key for database name
         /// </summary>

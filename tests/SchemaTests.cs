@@ -33,8 +33,11 @@ public class SchemaTests
         Assert.False(provider.UpdateSettingsFromEnvironment(settings));
         Environment.SetEnvironmentVariable(PostgresProvider.EnvironmentSettingHost, host);
         Assert.Equal("kept", settings.ConnectionString);
+        Environment.SetEnvironmentVariable("POSTGRES_PORT", "5433");
         Assert.True(provider.UpdateSettingsFromEnvironment(settings));
+        Environment.SetEnvironmentVariable("POSTGRES_PORT", null);
         Assert.Contains("Server=" + host, settings.ConnectionString);
+        Assert.Contains("Port=5433", settings.ConnectionString);
 
         Assert.Equal(Environment.GetEnvironmentVariable("POSTGRES_DB"), provider.DatabaseName);
         Assert.True(provider.TestConnection().OK);
