@@ -47,9 +47,9 @@ namespace QuaraNo.Orm.Npgsql
 
                 // A column is written when it is neither a primary key nor automatic, or when its
                 // value was changed and is not a data-source value. The && binds tighter than ||,
-                // so the first pair is tested as one unit. When the first pair is false, fValue
-                // must not be null, or the right side throws.
-                if (!imdf.PrimaryKey && !imdf.Automatically || (fValue.IsDirty && !IsDataSourceValue(fValue)))
+                // so the first pair is tested as one unit. A key column with no value in the
+                // collection is left out.
+                if (!imdf.PrimaryKey && !imdf.Automatically || (fValue != null && fValue.IsDirty && !IsDataSourceValue(fValue)))
                 {
                     // The counter counts only written columns, so the separator goes before every
                     // written column except the first.

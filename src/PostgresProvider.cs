@@ -1167,7 +1167,8 @@ namespace QuaraNo.Orm.Npgsql
                     DebugCommand(sqlCommand);
                 result.Sql = sqlCommand.CommandText;
                 var lastId = sqlCommand.ExecuteScalar();
-                if (addIdentity)
+                // A key with no value in the collection has nothing to take the returned id.
+                if (addIdentity && values[metaData.PrimaryKey] != null)
                 {
                     var field = values[metaData.PrimaryKey];
                     // A key that was already set by the caller is kept, and the returned value is

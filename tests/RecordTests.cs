@@ -35,6 +35,14 @@ public class RecordTests
         Assert.Equal(ids, rows.Select(r => (int)r[table["id"]]));
         Assert.Equal(new object[] { "Ada", "Bob" }, rows.Select(r => r[table["name"]]));
         Assert.All(rows, r => Assert.Equal(7, r[table["amount"]]));
+
+        // Values made before the key field joined the table have no entry for it.
+        var keyless = new MetaDataTable(null, "rec_insert").Add("name", typeof(string));
+        var late = new FieldValueCollection(keyless);
+        late[keyless["name"]].Value = "Cy";
+        keyless.Add(new MetaDataField("id", typeof(int)) { PrimaryKey = true, Automatically = true });
+        Assert.True(provider.Save(connection, QueryCommandTimeout.Default, keyless, late).OK);
+        Assert.Equal("Cy", All(table)[2][table["name"]]);
     }
 
     [Fact]
