@@ -181,11 +181,11 @@ namespace QuaraNo.Orm.Npgsql {
 
             // A null clause throws here on GetType, before the Empty case can be reached.
             foreach (object clause in clauses) {
-                if (sb.Length > 0) sb.Append(", ");
+                if (sb.Length > 0 && clause != DBNull.Value) sb.Append(", ");
 
                 // Primitives, strings and other non-Object type codes are bound as parameters.
                 // Unrecognised objects are bound through their ToString text. Nulls in DBNull are
-                // skipped, although a leading ", " may already have been written for them.
+                // skipped, with no separator written for them.
                 switch (Type.GetTypeCode(clause.GetType())) {
                     case TypeCode.Object:
                         var mdfa = clause as MetaDataFieldWithAggregation;
@@ -346,7 +346,7 @@ namespace QuaraNo.Orm.Npgsql {
                                     // The List aggregation joins the distinct values with
                                     // GroupConcatSeparator, so callers can split the result on
                                     // that same token.
-                                    sb.AppendFormat("GROUP_CONCAT(distinct {0} separator '{1}')", mdfa.StrongName, GroupConcatSeparator);
+                                    sb.AppendFormat("string_agg(distinct {0}::text, '{1}')", mdfa.StrongName, GroupConcatSeparator);
                                     break;
                                 case FieldAggregation.Sum:
                                     sb.AppendFormat("SUM({0})", mdfa.StrongName);
@@ -592,9 +592,9 @@ if (limit.MaxRows > 0) {
                                 Empty = false;
                             }
                             // An empty collection renders "(null)" because "IN ()" is not valid
-                            // SQL. IN (null) matches no rows, and NOT IN (null) also yields no
-                            // rows.
-                            if (Empty) sb.Append("null");
+                            // SQL, so IN matches no rows. NOT IN takes a subquery with no rows
+                            // instead, of the column's own type, so it excludes no row.
+                            if (Empty) sb.Append(qi.ConditionType == ConditionType.NotInCollection ? "SELECT " + Quote(imdf, true) + " WHERE false" : "null");
                         } else {
                             foreach (string s in qi.Value.ToString().BreakIntoSegments(',')) {
                                 if (ParamterCount++ > 0) sb.Append(",");
@@ -720,9 +720,8 @@ if (limit.MaxRows > 0) {
             var type = value.GetType().NormalizeFieldType();
             switch (Type.GetTypeCode(type)) {
                 case TypeCode.Object:
-                    // An exact type comparison is used, so a class that implements iEntityField
-                    // does not match here and falls through to the checks below.
-                    if (type == typeof(iEntityField)) {
+                    // An entity field stands for its table field.
+                    if (type.HasInterface(typeof(iEntityField))) {
                         return Quote(((iEntityField)value).Field);
                     }
                     if (type.HasInterface(typeof(iMetaDataField))) {

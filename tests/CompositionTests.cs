@@ -78,7 +78,7 @@ public class CompositionTests : IClassFixture<Shop>
         Assert.Equal(new[] { 2, 3 }, Ids(new Condition(O("amount"), ConditionType.In, "5, 20")));
         Assert.Equal(new[] { 1, 4 }, Ids(new Condition(O("amount"), ConditionType.NotInCollection, new List<string> { "5", "20" })));
         Assert.Empty(Ids(new Condition(O("amount"), ConditionType.InCollection, new int[0])));
-        Assert.Empty(Ids(new Condition(O("amount"), ConditionType.NotInCollection, new int[0])));
+        Assert.Equal(new[] { 1, 2, 3, 4 }, Ids(new Condition(O("amount"), ConditionType.NotInCollection, new int[0])));
     }
 
     [Fact]
@@ -174,7 +174,7 @@ public class CompositionTests : IClassFixture<Shop>
         }
         int[] IdsOf(Query query) => Fetch(query).Select(r => (int)r[O("id")]).ToArray();
         var descending = new OrderByCollection.StoreOrderBy { field = O("amount"), direction = OrderByDirection.Descending };
-        var coalesce = new OrderByCollection.StoreOrderBy { clauses = { O("note"), "a" } };
+        var coalesce = new OrderByCollection.StoreOrderBy { clauses = { O("note"), DBNull.Value, "a" } };
         var byTotal = new Query { Table = orders, GroupBy = new GroupBy { new GroupBy.Grouping { field = O("customer_id") } },
             OrderBy = { new OrderByCollection.StoreOrderBy { field = new MetaDataFieldWithAggregation(O("amount"), FieldAggregation.Sum), direction = OrderByDirection.Descending } } };
         byTotal.Fields.Add(O("customer_id"));

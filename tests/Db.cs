@@ -62,6 +62,12 @@ class Record : iEntity
     public void ResetDirty() => Values.ResetDirty();
 }
 
+/// <summary>A caller's handle on a field.</summary>
+class EntityField : iEntityField
+{
+    public iMetaDataField Field { get; init; }
+}
+
 /// <summary>A logger that keeps each message.</summary>
 class ListLogger : ILogger
 {

@@ -70,11 +70,6 @@ public class FetchTests
         public int Amount;
     }
 
-    class EntityField : iEntityField
-    {
-        public iMetaDataField Field { get; init; }
-    }
-
     [Fact]
     public void FetchProjectionMapsRowsAndFetchListSingleFieldReadsOneColumn()
     {

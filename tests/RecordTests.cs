@@ -87,6 +87,7 @@ public class RecordTests
         Assert.True(provider.Update(connection, t, table, Where("b"), Set("amount", new SqlExpression().IfNull(table["amount"], 0).AddValue(5))).OK);
         Assert.True(provider.Update(connection, t, table, Where("c"), Set("amount", null)).OK);
         Assert.True(provider.Update(connection, t, new Query { Table = table, Conditions = Where("c") }, Set("name", new SqlExpression().Concat(table["name"], "!"))).OK);
+        Assert.True(provider.Update(connection, t, table, Where("b"), Set("name", new SqlExpression().Concat(new EntityField { Field = table["name"] }, "?"))).OK);
         Assert.Equal(new object[] { 10, 5, DBNull.Value }, All(table).Select(r => r[table["amount"]]));
 
         var all = new ConditionCollection(new Condition(table["id"], ConditionType.Greater, 0));
@@ -94,7 +95,7 @@ public class RecordTests
         Assert.All(All(table), r => Assert.Equal(r[table["id"]], r[table["amount"]]));
         Assert.True(provider.Update(connection, t, table, all, Set("amount", new ConditionValueFieldReference(table["id"]))).OK);
         Assert.True(provider.Update(connection, t, table, Where("a"), Set("name", new SqlExpression().Now())).OK);
-        Assert.Equal(new[] { "20", "b", "c!" }, All(table).Select(r => ((string)r[table["name"]])[..Math.Min(2, ((string)r[table["name"]]).Length)]));
+        Assert.Equal(new[] { "20", "b?", "c!" }, All(table).Select(r => ((string)r[table["name"]])[..Math.Min(2, ((string)r[table["name"]]).Length)]));
         Assert.True(table.LastUpdateTime > DateTime.Now.AddMinutes(-1));
     }
 
