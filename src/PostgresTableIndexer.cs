@@ -39,9 +39,10 @@ public class PostgresTableIndexer : iDBProviderIndexHandler {
         "    and a.attrelid = t.oid " +
         "    and a.attnum = ANY(ix.indkey) " +
         "    and t.relkind = 'r' " +
-        "    and t.relname like '{0}' order by " +
+        "    and t.relname = '{0}' order by " +
         "    t.relname, " +
-        "    i.relname;";
+        "    i.relname, " +
+        "    array_position(ix.indkey, a.attnum);";
 
     protected virtual List<PostgresIndexModel> GetIndexFromDb(IDbConnection connection, iMetaDataTable imdt) {
         MetaDataField tableName = new MetaDataField("table_name", typeof(string));
@@ -84,8 +85,8 @@ public class PostgresTableIndexer : iDBProviderIndexHandler {
         }
 
         // The query returns one row per indexed column, so rows of the same index are merged by
-        // name. Columns are added in the order the rows arrive, which is table then index name,
-        // not key position.
+        // name. Columns are added in the order the rows arrive, which is table, index name, then
+        // key position.
         foreach (PostgresIndexModel indexFromDb in GetIndexFromDb(connection, imdt)) {
             if (result == null) {
                 result = new MetaDataIndexCollection();
