@@ -211,19 +211,19 @@ namespace QuaraNo.Orm.Npgsql
                     alias = useUniqueAlias ? UniqueAlias(i) : imdr.Name;
                     switch (field.Conversion)
                     {
-                        case FieldConversion.Last30Days:
+                        case FieldConversion.IsNull:
                             sql.AppendFormat("({0} IS NULL)", Quote(imdr, true))
                                 .Append(" as ")
                                 .Append(alias);
                             list.Add(alias, imdr);
                             break;
-                        case FieldConversion.NotLast30Days:
+                        case FieldConversion.IsNotNull:
                             sql.AppendFormat("({0} IS NOT NULL)", Quote(imdr, true))
                                 .Append(" as ")
                                 .Append(alias);
                             list.Add(alias, imdr);
                             break;
-                        case FieldConversion.StripTimeFromDate:
+                        case FieldConversion.Date:
                             sql.AppendFormat("DATE({0})", Quote(imdr, true))
                                 .Append(" as ")
                                 .Append(alias);
@@ -240,13 +240,13 @@ namespace QuaraNo.Orm.Npgsql
                     alias = useUniqueAlias ? UniqueAlias(i) : imdr.Name;
                     switch (field.Aggregation)
                     {
-                        case FieldAggregation.Concatenate:
+                        case FieldAggregation.List:
                             sql.AppendFormat("string_agg(distinct {0}::text, '{1}')", Quote(imdr, true), GroupConcatSeparator)
                                 .Append(" as ")
                                 .Append(alias);
                             list.Add(alias, imdr);
                             break;
-                        case FieldAggregation.DistinctCount:
+                        case FieldAggregation.CountDistinct:
                             sql.AppendFormat("COUNT(DISTINCT({0}))", Quote(imdr, true))
                                 .Append(" as ")
                                 .Append(alias);
@@ -264,7 +264,7 @@ namespace QuaraNo.Orm.Npgsql
                                 .Append(alias);
                             list.Add(alias, imdr);
                             break;
-                        case FieldAggregation.DatePortion:
+                        case FieldAggregation.Year:
                             sql.AppendFormat("EXTRACT(YEAR FROM {0})", Quote(imdr, true))
                                 .Append(" as ")
                                 .Append(alias);

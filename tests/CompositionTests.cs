@@ -145,8 +145,8 @@ public class CompositionTests : IClassFixture<Shop>
     public void GroupByAFieldAConversionOrAYear()
     {
         var count = new MetaDataFieldWithAggregation(O("id"), FieldAggregation.Count);
-        var day = new MetaDataFieldWithConversion(O("placed"), FieldConversion.StripTimeFromDate);
-        var year = new MetaDataFieldWithAggregation(O("placed"), FieldAggregation.DatePortion);
+        var day = new MetaDataFieldWithConversion(O("placed"), FieldConversion.Date);
+        var year = new MetaDataFieldWithAggregation(O("placed"), FieldAggregation.Year);
         Query Grouped(iMetaDataField key, iMetaDataField grouping) =>
             new Query { Table = orders, GroupBy = new GroupBy { new GroupBy.Grouping { field = grouping } }, Fields = new MetaDataFieldCollection().Add(key).Add(count),
                 OrderBy = { new OrderByCollection.StoreOrderBy { field = grouping } } };
@@ -202,8 +202,8 @@ public class CompositionTests : IClassFixture<Shop>
         var doubled = new MetaDataExpression("doubled", "shop_orders.amount * 2");
         var customerCount = new MetaDataExpression("", "select count(*) from shop_customers");
         var noteOrName = new MetaDataCoalesceField("note_or_code", O("note"), O("code"));
-        var noNote = new MetaDataFieldWithConversion(O("note"), FieldConversion.Last30Days);
-        var hasNote = new MetaDataFieldWithConversion(O("note"), FieldConversion.NotLast30Days);
+        var noNote = new MetaDataFieldWithConversion(O("note"), FieldConversion.IsNull);
+        var hasNote = new MetaDataFieldWithConversion(O("note"), FieldConversion.IsNotNull);
         var big = new MetaDataFieldConditionAlias("big", new Condition(O("amount"), ConditionType.Greater, 9));
         var total = new MetaDataAliasField("total", O("amount"));
         var query = new Query().SetTable(orders).AddOrder(O("id"));
@@ -226,7 +226,7 @@ public class CompositionTests : IClassFixture<Shop>
         MetaDataFieldWithAggregation A(string field, FieldAggregation aggregation) => new(O(field), aggregation);
         var distinct = A("customer_id", FieldAggregation.Distinct);
         var distinctQuery = new Query { Table = orders, Fields = new MetaDataFieldCollection().Add(distinct), OrderBy = { new LiteralExpression("1") } };
-        var aggregations = new[] { A("note", FieldAggregation.Concatenate), A("customer_id", FieldAggregation.DistinctCount), A("id", FieldAggregation.Count),
+        var aggregations = new[] { A("note", FieldAggregation.List), A("customer_id", FieldAggregation.CountDistinct), A("id", FieldAggregation.Count),
             A("amount", FieldAggregation.Sum), A("amount", FieldAggregation.Max), A("amount", FieldAggregation.Min) };
         var bigOnes = new MetaDataFieldWithAggregation(O("amount"), FieldAggregation.Sum) { Condition = new Condition(O("amount"), ConditionType.Greater, 6) };
         var query = new Query { Table = orders, GroupBy = new GroupBy { new GroupBy.Grouping { field = O("customer_id") } } }

@@ -231,10 +231,7 @@ namespace QuaraNo.Orm
     {
         IsNull,
         IsNotNull,
-        Date,
-        Last30Days = IsNull,
-        NotLast30Days = IsNotNull,
-        StripTimeFromDate = Date
+        Date
     }
 
     public enum FieldAggregation
@@ -246,10 +243,7 @@ namespace QuaraNo.Orm
         Min,
         Year,
         CountDistinct,
-        List,
-        Concatenate = List,
-        DistinctCount = CountDistinct,
-        DatePortion = Year
+        List
     }
 }
 
