@@ -43,7 +43,7 @@ public static class PostgresDataReaderExtensions
                         return;
                     }
                     if (type == typeof(Vector)) {
-                        parameters.AddWithValue(key, (Vector)value);
+                        parameters.AddWithValue(key, value);
                         return;
                     }
 

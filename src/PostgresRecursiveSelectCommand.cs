@@ -99,8 +99,7 @@ namespace QuaraNo.Orm.Npgsql
             }
             else if (conditions != null)
             {
-                ICondition single = (ICondition)conditions;
-                return ParseCondition(command, single);
+                return ParseCondition(command, conditions);
             }
             return null;
         }

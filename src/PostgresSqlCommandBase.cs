@@ -124,7 +124,7 @@ namespace QuaraNo.Orm.Npgsql {
                             // The extra conditions are tied to the ON clause with the collection's
                             // own And or Or, then wrapped in parentheses so their inner ORs cannot
                             // bind across the join comparison.
-                            if (cond.Length > 0) joinResult.Append(((ConditionBase)join.ConditionCollection).Where == WhereCondition.And ? " AND " : " OR ").Append("(").Append(cond).Append(")");
+                            if (cond.Length > 0) joinResult.Append(join.ConditionCollection.Where == WhereCondition.And ? " AND " : " OR ").Append("(").Append(cond).Append(")");
                         }
                     }
                 }
@@ -534,9 +534,9 @@ if (limit.MaxRows > 0) {
                 command.Parameters.AddParameterWithFixedValue(key, (int)ConvertValue.ConvertTo(type, value));
             else if (value is Guid)
                 if (type == typeof(string))
-                    command.Parameters.AddParameterWithFixedValue(key, ((Guid)value).ToString());
+                    command.Parameters.AddParameterWithFixedValue(key, value.ToString());
                 else
-                    command.Parameters.AddParameterWithFixedValue(key, (Guid)value);
+                    command.Parameters.AddParameterWithFixedValue(key, value);
             else if (type == typeof(Boolean))
                 command.Parameters.AddParameterWithFixedValue(key, ConvertValue.To<Boolean?>(value)); // Postgres doesn't support bools as ints.
             else
@@ -637,11 +637,11 @@ if (limit.MaxRows > 0) {
             //If their is now field we will check the value if its an expression
             if (ConExpr.Value is ConditionValueExpression && ConExpr.Field == null) {
                 sb.Append(((ConditionValueExpression)ConExpr.Value).ValueExpression);
-            } else if (ConExpr.Value is ConditionValueExpression && ((ConditionExpression)ConExpr).ConditionNeedsAdditionalValue(((ConditionExpression)ConExpr).ConditionType)) {
-                sb.Append(ConExpr.Field).Append(ConditionTypeToString(((ConditionExpression)ConExpr).ConditionType)).Append("(" + ((ConditionValueExpression)ConExpr.Value).ValueExpression + ")");
+            } else if (ConExpr.Value is ConditionValueExpression && ConExpr.ConditionNeedsAdditionalValue(ConExpr.ConditionType)) {
+                sb.Append(ConExpr.Field).Append(ConditionTypeToString(ConExpr.ConditionType)).Append("(" + ((ConditionValueExpression)ConExpr.Value).ValueExpression + ")");
             } else {
-                sb.Append(ConExpr.Field).Append(ConditionTypeToString(((ConditionExpression)ConExpr).ConditionType));
-                if (((ConditionExpression)ConExpr).ConditionNeedsAdditionalValue(((ConditionExpression)ConExpr).ConditionType)) {
+                sb.Append(ConExpr.Field).Append(ConditionTypeToString(ConExpr.ConditionType));
+                if (ConExpr.ConditionNeedsAdditionalValue(ConExpr.ConditionType)) {
                     // The value is bound using its own runtime type, because an expression
                     // condition has no field metadata to supply one.
                     val = AddParameter(command, ConExpr.Value.GetType(), ConExpr.Value);
