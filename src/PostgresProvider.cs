@@ -469,7 +469,6 @@ namespace QuaraNo.Orm.Npgsql
         /// </summary>
         public virtual bool? AcceptTypeForField(iMetaDataField field, Type requestedType)
         {
-            Type.GetTypeCode(field.FieldType);
             return NormalizeFieldType(requestedType) != null;
         }
 
@@ -635,7 +634,6 @@ namespace QuaraNo.Orm.Npgsql
             iMetaDataField keyField, iMetaDataField parentField, iMetaDataField childField,
             object keyValue, ICondition additionalCondition)
         {
-            var metaData = keyField.Parent;
             var selectCommand = new PostgresRecursiveSelectCommand(this);
             using (var sqlCommand = selectCommand
                 .RecursiveListCommand(selectedField, keyField, parentField, childField, keyValue, additionalCondition))
@@ -869,16 +867,14 @@ namespace QuaraNo.Orm.Npgsql
             // connection has lost the transaction, so an exception is thrown.
             if (conn.State != ConnectionState.Open)
                 throw new Exception("Commit on a closed connection isn't possible");
-            var pr = ExecuteQuery(conn, "COMMIT");
-            return pr;
+            return ExecuteQuery(conn, "COMMIT");
         }
 
         public ProviderResult TransactionRollback(IDbConnection conn)
         {
             if (conn.State != ConnectionState.Open)
                 throw new Exception("Rollback on a closed connection is not possible");
-            var pr = ExecuteQuery(conn, "ROLLBACK TRANSACTION");
-            return pr;
+            return ExecuteQuery(conn, "ROLLBACK TRANSACTION");
         }
         #endregion
 
@@ -1460,7 +1456,6 @@ namespace QuaraNo.Orm.Npgsql
                     var fPrecision = InformationSchemaColumn["numeric_precision"];
                     var fIsNullable = InformationSchemaColumn["is_nullable"];
                     var fDataType = InformationSchemaColumn["data_type"];
-                    _ = InformationSchemaColumn["column_default"];
                     var fIdentityGeneration = InformationSchemaColumn["identity_generation"];
                     var fIdentity = InformationSchemaColumn["is_identity"];
                     foreach (var dictionary in fields)
@@ -1643,10 +1638,9 @@ namespace QuaraNo.Orm.Npgsql
                 else
                     sql.AppendFormat("ALTER TABLE {0} ALTER COLUMN {1} DROP NOT NULL;\n", mdt.Name, field.Name);
             }
-            var t1 = destField.FieldType.NormalizeFieldType();
-            var t2 = t1;
-            if (t1 != field.FieldType.NormalizeFieldType()
-                || (t2 == typeof(string) && destField.Length != field.Length)
+            var destType = destField.FieldType.NormalizeFieldType();
+            if (destType != field.FieldType.NormalizeFieldType()
+                || (destType == typeof(string) && destField.Length != field.Length)
                 )
             {
                 sql.AppendFormat("ALTER TABLE {0} ALTER COLUMN {1} TYPE {2};", mdt.Name, field.Name, GetSqlFieldTypeDefinition(field, false));

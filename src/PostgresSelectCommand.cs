@@ -70,7 +70,6 @@ namespace QuaraNo.Orm.Npgsql
         public virtual (string, Dictionary<string, iMetaDataField>) RenderQuery(global::Npgsql.NpgsqlCommand command)
         {
             var sql = new System.Text.StringBuilder();
-            string sqlStr = null;
             sql.Append("SELECT ");
             // This also refreshes the alias map read by SelectedFields, FieldAliasing and
             // FieldList.
@@ -85,32 +84,28 @@ namespace QuaraNo.Orm.Npgsql
                    .Append(ParseJoin(command, Query.Table, Query.Joins));
             }
             string whereclause = ParseConditions(command, this.Query.Conditions);
-            sqlStr = whereclause;
-            if (whereclause != null && sqlStr.Length > 0)
+            if (whereclause != null && whereclause.Length > 0)
             {
                 sql.Append(" WHERE ")
                     .Append(whereclause);
             }
 
             string groupclause = ParseGroupBy(command, this.Query.GroupBy);
-            sqlStr = groupclause;
-            if (groupclause != null && sqlStr.Length > 0)
+            if (groupclause != null && groupclause.Length > 0)
             {
                 sql.Append(" GROUP BY ")
                     .Append(groupclause);
             }
 
             string orderclause = ParseOrderBy(command, this.Query.OrderBy);
-            sqlStr = orderclause;
-            if (orderclause != null && sqlStr.Length > 0)
+            if (orderclause != null && orderclause.Length > 0)
             {
                 sql.Append(" ORDER BY ")
                     .Append(orderclause);
             }
 
             string limitclause = ParseLimit(command, this.Query.Limit);
-            sqlStr = limitclause;
-            if (limitclause != null && sqlStr.Length > 0)
+            if (limitclause != null && limitclause.Length > 0)
             {
                 sql.Append(" LIMIT ")
                     .Append(limitclause);

@@ -254,9 +254,7 @@ namespace QuaraNo.Orm.Npgsql {
 
                     string refkey = NextParameterKey(command);
                     command.Parameters.AddWithValue(refkey, eso.Embedding);
-                    // Append returns the same builder, so c and sb are one object and the operator
-                    // and key land right after the field name.
-                    var c = sb.Append(Quote(eso.Field, orderBy.UseStrongFieldNames));
+                    sb.Append(Quote(eso.Field, orderBy.UseStrongFieldNames));
                     string operatorsymbol;
 
                     switch (eso.Operator) {
@@ -282,7 +280,7 @@ namespace QuaraNo.Orm.Npgsql {
 
                     // Vector orderings get no ASC or DESC suffix, so they always sort in the
                     // database's default ascending order.
-                    c.Append(operatorsymbol).Append(refkey);
+                    sb.Append(operatorsymbol).Append(refkey);
                     continue;
                 }
 
