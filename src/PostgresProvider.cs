@@ -1857,7 +1857,7 @@ namespace QuaraNo.Orm.Npgsql
             var ft = Type.GetTypeCode(NormalizeTypeFieldType(field));
             // Only text columns get a collation.
             if (ft == TypeCode.Char || ft == TypeCode.String)
-                sqlField.Append(" COLLATE utf8_ci");
+                sqlField.Append($" COLLATE {DefaultCollate}");
             return sqlField.ToString();
 
         }

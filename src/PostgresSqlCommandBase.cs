@@ -506,7 +506,7 @@ if (limit.MaxRows > 0) {
         }
 
         protected virtual string NextParameterKey(global::Npgsql.NpgsqlCommand command) {
-            return "@" + "par" + command.Parameters.Count;
+            return PostgresProvider.ParameterPrefix + "par" + command.Parameters.Count;
         }
 
         /// <summary>
