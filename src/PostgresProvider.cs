@@ -222,17 +222,17 @@ namespace QuaraNo.Orm.Npgsql
                             if (connection.State != ConnectionState.Open)
                                 connection.Open();
                             // fix "PostgreSQL 9.5.7 on x86_64-pc-linux-gnu, compiled by gcc (Debian 4.9.2-10) 4.9.2, 64-bit"
-                            var ServerVersion = connection.ServerVersion;
+                            var serverVersion = connection.ServerVersion;
                             // Version cannot parse text with a hyphen or a space, so everything from
                             // the first of them on is dropped. For example "15.4-1" becomes "15.4",
                             // and "15.20 (Debian 15.20-0+deb12u1)" becomes "15.20".
-                            if (ServerVersion.IndexOfAny(new[] { '-', ' ' }) > 0)
+                            if (serverVersion.IndexOfAny(new[] { '-', ' ' }) > 0)
                             {
-                                ServerVersion = ServerVersion.Substring(0, ServerVersion.IndexOfAny(new[] { '-', ' ' }));
+                                serverVersion = serverVersion.Substring(0, serverVersion.IndexOfAny(new[] { '-', ' ' }));
                             }
                             // Throws if the remaining text still isn't a version string in the
                             // form Version accepts.
-                            _serverVersion = new Version(ServerVersion);
+                            _serverVersion = new Version(serverVersion);
                         }
                     }
             }
@@ -1460,14 +1460,14 @@ namespace QuaraNo.Orm.Npgsql
                     var fIdentity = InformationSchemaColumn["is_identity"];
                     foreach (var dictionary in fields)
                     {
-                        ulong intLength = 0;
+                        ulong length = 0;
                         var metaDataField = new MetaDataField(dictionary[fColumn].ToString(), typeof(string));
                         // Length comes from the character length if there is one, otherwise from
                         // the numeric precision. If neither parses as a number it stays 0.
-                        if (ulong.TryParse(dictionary[fCharLength].ToString(), out intLength))
-                            metaDataField.Length = intLength;
-                        else if (ulong.TryParse(dictionary[fPrecision].ToString(), out intLength))
-                            metaDataField.Length = intLength;
+                        if (ulong.TryParse(dictionary[fCharLength].ToString(), out length))
+                            metaDataField.Length = length;
+                        else if (ulong.TryParse(dictionary[fPrecision].ToString(), out length))
+                            metaDataField.Length = length;
                         metaDataField.NotNull = ConvertValue.To<SchemaBoolean?>(dictionary[fIsNullable]) != SchemaBoolean.YES;
                         var fieldType = GetFieldType(dictionary[fDataType].ToString());
                         if (fieldType != null)

@@ -205,9 +205,9 @@ namespace QuaraNo.Orm.Npgsql {
                                     if (le != null) {
                                         sb.Append(le.Value);
                                     } else {
-                                        var iwff = clause as iEntityField;
-                                        if (iwff != null) {
-                                            sb.Append(Quote(iwff.Field, true));
+                                        var ief = clause as iEntityField;
+                                        if (ief != null) {
+                                            sb.Append(Quote(ief.Field, true));
                                         } else {
                                             var imdf = clause as iMetaDataField;
                                             if (imdf != null) {
@@ -576,13 +576,13 @@ if (limit.MaxRows > 0) {
                 if (NeedAdditionalValue) {
                     if (qi.ConditionType == ConditionType.InCollection || qi.ConditionType == ConditionType.NotInCollection) {
                         sb.Append("(");
-                        int ParamterCount = 0;
+                        int ParameterCount = 0;
                         // Strings are IEnumerable of char, so they are excluded here and split on
                         // commas below instead. For example "1,2" gives "(@par0,@par1)".
                         if (!(qi.Value is string) && qi.Value is IEnumerable) {
                             bool Empty = true;
                             foreach (object s in ((IEnumerable)qi.Value)) {
-                                if (ParamterCount++ > 0) sb.Append(",");
+                                if (ParameterCount++ > 0) sb.Append(",");
                                 FieldValue fv = new FieldValue(imdf);
                                 fv.SetValueAsType(s);
                                 val = AddParameter(command, imdf, fv);
@@ -595,7 +595,7 @@ if (limit.MaxRows > 0) {
                             if (Empty) sb.Append(qi.ConditionType == ConditionType.NotInCollection ? "SELECT " + Quote(imdf, true) + " WHERE false" : "null");
                         } else {
                             foreach (string s in qi.Value.ToString().BreakIntoSegments(',')) {
-                                if (ParamterCount++ > 0) sb.Append(",");
+                                if (ParameterCount++ > 0) sb.Append(",");
                                 FieldValue fv = new FieldValue(imdf);
                                 fv.SetValueAsType(s);
                                 val = AddParameter(command, imdf, fv);
